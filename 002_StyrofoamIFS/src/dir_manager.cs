@@ -20,17 +20,17 @@ namespace StyrofoamIFS
         /// </summary>
         public static String GetDataDir(String dir, String file)
         {
-            if (!Directory.Exists(dir_manager.datadir + "\\" + dir))
+            if (!Directory.Exists(dir_manager.datadir + Path.DirectorySeparatorChar + dir))
             {
-                Directory.CreateDirectory(dir_manager.datadir + "\\" + dir);
+                Directory.CreateDirectory(dir_manager.datadir + Path.DirectorySeparatorChar + dir);
             }
             if (dir == "")
             {
-                return dir_manager.datadir + "\\" + file;
+                return dir_manager.datadir + Path.DirectorySeparatorChar + file;
             }
             else
             {
-                return dir_manager.datadir + "\\" + dir + "\\" + file;
+                return dir_manager.datadir + Path.DirectorySeparatorChar + dir + Path.DirectorySeparatorChar + file;
             }
         }
 
@@ -39,7 +39,7 @@ namespace StyrofoamIFS
         /// </summary>
         public static Boolean DataDirExists(String dir)
         {
-            return Directory.Exists(dir_manager.datadir + "\\" + dir);
+            return Directory.Exists(dir_manager.datadir + Path.DirectorySeparatorChar + dir);
         }
 
         /// <summary>
