@@ -80,11 +80,11 @@ static class create_ifs_cache_cpp
         return points;
     }
 
-    // The points of a 240 x 240 grid over [-2, 0.5] x [-1.25, 1.25] that stay bounded, rows split of
+    // The points of a 400 x 400 grid over [-2, 0.5] x [-1.25, 1.25] that stay bounded, rows split of
     // split_count.
     static List<float[]> mandelbrot(int split, int split_count)
     {
-        const int size = 240;
+        const int size = 400;
         List<float[]> points = new List<float[]>();
         for (int row = split; row < size; row += split_count)
             for (int col = 0; col < size; col++)

@@ -56,7 +56,7 @@ static class raytrace_cl_cpp
                 {
                     int px = (int)(total_width / 2 + (p[0] - (low[0] + high[0]) / 2) * scale) - setting("pic_width_offset");
                     int py = (int)(total_height / 2 - (p[1] - (low[1] + high[1]) / 2) * scale) - setting("pic_height_offset");
-                    int shade = (int)(60 + 195 * (high[2] - p[2]) / (high[2] - low[2] + 1e-9));
+                    int shade = (int)(255 - 195 * (p[2] - low[2]) / (high[2] - low[2] + 1e-9));
                     if (px >= 0 && py >= 0 && px < width && py < height && picture.GetPixel(px, py).R < shade)
                         picture.SetPixel(px, py, Color.FromArgb(shade, shade, shade));
                 }

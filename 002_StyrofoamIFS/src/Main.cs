@@ -13,7 +13,7 @@ namespace StyrofoamIFS
     public class Main : Form
     {
         static Main main_form;
-        static bool stop_request;
+        bool stop_request;
 
         TextBox ifs_file = new TextBox();
         TextBox scene_file = new TextBox();
@@ -170,7 +170,7 @@ namespace StyrofoamIFS
 
         public static bool stop()
         {
-            return stop_request;
+            return main_form.stop_request;
         }
 
         public static int GetWidth()
