@@ -90,7 +90,7 @@ public class job_tests
     public void render_ifs_reads_group_and_xyz_files()
     {
         write("ifs/tetrahedron.ifs", tetrahedron);
-        write("ifs/points.xyz", "0 0 0\n1 0 0\n0 1 0\n0 0 1\n");
+        write("ifs/points.xyz", "0 0 0\n1 0 0\n0 1 0\n0 0 1\n1 1 1\n");
         string group = write("group.grp", "// name, across, down, recursion, offset\nTetrahedron.ifs 2,1,3;4,1,2,3\npoints.xyz 1,2,0\nnotes.txt 1,1,0\n");
 
         anim.run_single(group, scene, 1, 1);
@@ -99,11 +99,12 @@ public class job_tests
         Assert.Equal(4, list.Length);
         Assert.EndsWith("_ifs_cache_0.tmp;1;2;3;3,4;", list[0]);
         Assert.EndsWith("_ifs_cache_3.tmp;0;0;0;0;", list[3]);
-        Assert.Contains("Spheres:604" + Environment.NewLine, log());
+        Assert.Contains("Spheres:605" + Environment.NewLine, log());
         Assert.Single(pictures("autosave"));
 
         anim.run_single(Path.Combine(dir, "ifs", "points.xyz"), scene, 1, 1);
-        Assert.Contains("Spheres:4" + Environment.NewLine, log());
+        Assert.Contains("xyz: 3 spheres written to _ifs_cache_0.tmp", log());
+        Assert.Contains("xyz: 2 spheres written to _ifs_cache_1.tmp", log());
         Assert.Equal(2, pictures("autosave").Length);
     }
 

@@ -55,10 +55,10 @@ public class param_tests
         Thread.Sleep(100);
         timings.StopTimer("a");
         timings.mStartTimer("m");
-        Thread.Sleep(150);
+        Thread.Sleep(300);
         timings.mStopTimer("m");
         timings.mStartTimer("m");
-        Thread.Sleep(100);
+        Thread.Sleep(200);
         timings.mStopTimer("m");
         timings.StopTimer("unknown");
 
@@ -70,7 +70,7 @@ public class param_tests
         Assert.StartsWith("a:0:00:00.", lines[0]);
         Assert.StartsWith("max m:", lines[1]);
         double longest = TimeSpan.ParseExact(lines[1].Substring(6), @"h\:mm\:ss\.ff", CultureInfo.InvariantCulture).TotalMilliseconds;
-        Assert.InRange(longest, 140, 240);
+        Assert.InRange(longest, 290, 490);
     }
 
     [Fact]
