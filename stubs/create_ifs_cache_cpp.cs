@@ -22,7 +22,10 @@ static class create_ifs_cache_cpp
             if (args[0] == "bankv3")
                 points = chaos_game(numbers(args[1]), long.Parse(args[4]), int.Parse(args[8]));
             else if (args[0] == "xyz")
-                points = numbers(args[1]).Where((p, i) => i % int.Parse(args[5]) == int.Parse(args[4])).ToList();
+            {
+                int split = int.Parse(args[4]), split_count = int.Parse(args[5]);
+                points = numbers(args[1]).Where((p, i) => i % split_count == split).ToList();
+            }
             else if (args[0] == "escape")
                 points = mandelbrot(int.Parse(args[3]), int.Parse(args[4]));
             else if (args[0] == "split")

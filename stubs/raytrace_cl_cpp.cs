@@ -49,13 +49,14 @@ static class raytrace_cl_cpp
 
             int width = setting("pic_width"), height = setting("pic_height");
             int total_width = setting("pic_width_total"), total_height = setting("pic_height_total");
+            int width_offset = setting("pic_width_offset"), height_offset = setting("pic_height_offset");
             double scale = 0.95 * Math.Min(total_width / (high[0] - low[0]), total_height / (high[1] - low[1]));
             using (Bitmap picture = new Bitmap(width, height, PixelFormat.Format24bppRgb))
             {
                 foreach (double[] p in points)
                 {
-                    int px = (int)(total_width / 2 + (p[0] - (low[0] + high[0]) / 2) * scale) - setting("pic_width_offset");
-                    int py = (int)(total_height / 2 - (p[1] - (low[1] + high[1]) / 2) * scale) - setting("pic_height_offset");
+                    int px = (int)(total_width / 2 + (p[0] - (low[0] + high[0]) / 2) * scale) - width_offset;
+                    int py = (int)(total_height / 2 - (p[1] - (low[1] + high[1]) / 2) * scale) - height_offset;
                     int shade = (int)(255 - 195 * (p[2] - low[2]) / (high[2] - low[2] + 1e-9));
                     if (px >= 0 && py >= 0 && px < width && py < height && picture.GetPixel(px, py).R < shade)
                         picture.SetPixel(px, py, Color.FromArgb(shade, shade, shade));
