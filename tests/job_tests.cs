@@ -10,7 +10,7 @@ using Xunit;
 /// The jobs as the Main window's buttons run them, in a new data folder whose bin/ holds the
 /// stand-ins from stubs/bin.
 /// </summary>
-public class job_tests
+public class job_tests : IDisposable
 {
     const string tetrahedron = "0.5 0 0 0 0.5 0 0 0 0.5 0 0 0\n0.5 0 0 0 0.5 0 0 0 0.5 0.5 0 0\n0.5 0 0 0 0.5 0 0 0 0.5 0.25 0 0.43\n0.5 0 0 0 0.5 0 0 0 0.5 0.25 0.41 0.14\n";
 
@@ -40,9 +40,15 @@ public class job_tests
         StyrofoamIFS.Main.SaveUserConfig(48, 64, 0, 0, 48, 64);
     }
 
+    public void Dispose()
+    {
+        main.Dispose();
+        Directory.Delete(dir, true);
+    }
+
     public static string new_folder()
     {
-        string folder = Path.Combine(Path.GetTempPath(), "styrofoam_" + Path.GetRandomFileName());
+        string folder = Path.Combine(Path.GetFullPath(Path.GetTempPath()), "styrofoam_" + Path.GetRandomFileName());
         Directory.CreateDirectory(folder);
         return folder;
     }
