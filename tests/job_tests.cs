@@ -93,6 +93,20 @@ public class job_tests : IDisposable
     }
 
     [Fact]
+    public void helper_output_taken_while_it_runs_keeps_every_line()
+    {
+        console_process helper = new console_process(true);
+        Assert.True(helper.StartProcess("seq", "100000"));
+        System.Text.StringBuilder taken = new System.Text.StringBuilder();
+        while (!helper.HasExited())
+            taken.Append(helper.GetOutput());
+        helper.WaitForExit();
+        taken.Append(helper.GetOutput());
+
+        Assert.Equal(Enumerable.Range(1, 100000).Select(n => n.ToString()), taken.ToString().Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+    }
+
+    [Fact]
     public void render_ifs_reads_group_and_xyz_files()
     {
         write("ifs/tetrahedron.ifs", tetrahedron);

@@ -222,9 +222,9 @@ namespace StyrofoamIFS
                         raytrace.StartProcess(raytrace_cl, raytrace_args);
 
                         StreamReader raytrace_output = raytrace.process.StandardOutput;
-                        // Reads progress lines while the tracer runs; an empty line ends the inner
-                        // read until the next poll.
-                        while (!raytrace.process.HasExited)
+                        // Reads progress lines while the tracer runs, and those left when it exits; an
+                        // empty line ends the inner read until the next poll.
+                        while (!raytrace.process.HasExited || !raytrace_output.EndOfStream)
                         {
                             System.Threading.Thread.Sleep(100);
                             string lineoutput = raytrace_output.ReadLine();
@@ -314,7 +314,9 @@ namespace StyrofoamIFS
                 for (int c = 0; c < 2; c++)
                 {
 
-                    if (process[c].ExitCode != 0)
+                    int exit_code = process[c].ExitCode;
+                    process[c].Dispose();
+                    if (exit_code != 0)
                         return false;
 
                     mem_bank bank = _banks[i].Clone();

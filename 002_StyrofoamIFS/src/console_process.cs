@@ -12,6 +12,8 @@ namespace StyrofoamIFS
         public Process process;
         public string output;
         public bool get_output;
+        // The handler appends on the reader thread while GetOutput takes and clears on the caller's.
+        private readonly object output_lock = new object();
 
         public console_process(bool getoutput = false)
         {
@@ -66,7 +68,8 @@ namespace StyrofoamIFS
         {
             // Empty lines are dropped.
             if (e.Data != null && e.Data.Length > 0)
-                output = output + e.Data + Environment.NewLine;
+                lock (output_lock)
+                    output = output + e.Data + Environment.NewLine;
         }
 
         public string GetArgs()
@@ -79,9 +82,12 @@ namespace StyrofoamIFS
         /// </summary>
         public string GetOutput()
         {
-            string tmp = output;
-            output = "";
-            return tmp;
+            lock (output_lock)
+            {
+                string tmp = output;
+                output = "";
+                return tmp;
+            }
         }
 
         public int GetExitCode()
