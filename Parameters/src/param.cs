@@ -64,17 +64,17 @@ namespace Parameters
                         s = s.ToLower();
                         if (s.Contains("//"))
                             s = s.Substring(0, s.IndexOf("//"));
-                        // Length of the first word, for example 12 for "cl_iter 5000000", which
+                        // Length of the first word, for example 7 for "cl_iter 5000000", which
                         // splits the line into key and value.
-                        int spaces = s.TakeWhile(c => !char.IsWhiteSpace(c)).Count();
-                        string secondWord = s.Substring(0, spaces).Trim();
-                        string remainins = s.Substring(spaces, s.Length - spaces).Trim();
+                        int key_length = s.TakeWhile(c => !char.IsWhiteSpace(c)).Count();
+                        string key = s.Substring(0, key_length).Trim();
+                        string value = s.Substring(key_length, s.Length - key_length).Trim();
                         // Blank and comment-only lines store an empty key with an empty value
                         // rather than being skipped.
-                        if (_param.ContainsKey(secondWord))
-                            _param[secondWord] = remainins;
+                        if (_param.ContainsKey(key))
+                            _param[key] = value;
                         else
-                            _param.Add(secondWord, remainins);
+                            _param.Add(key, value);
                     }
                     file.Close();
                 }

@@ -79,12 +79,12 @@ namespace Parameters
         /// </summary>
         public static string GetTimes()
         {
-            string test = "";
+            string times = "";
             for (int i = 0; i < timers.Count; i++)
-                test += timer_names[i] + ":" + timers[i].ToString(spanformat) + Environment.NewLine;
+                times += timer_names[i] + ":" + timers[i].ToString(spanformat) + Environment.NewLine;
             for (int i = 0; i < mtimers.Count; i++)
-                test += "max " + mtimer_names[i] + ":" + mtimers[i].ToString(spanformat) + Environment.NewLine;
-            return test;
+                times += "max " + mtimer_names[i] + ":" + mtimers[i].ToString(spanformat) + Environment.NewLine;
+            return times;
         }
         private static int Timer(string name)
         {
