@@ -26,18 +26,18 @@ namespace StyrofoamIFS
                         line = line.Substring(0, line.IndexOf("//"));
 
                     int i = line.TakeWhile(c => !Char.IsWhiteSpace(c)).Count();
-                    string files = line.Substring(0, i).Trim();
+                    string file = line.Substring(0, i).Trim();
 
                     // Lines not naming a .ifs or .xyz file are ignored.
-                    if(files.Length >= 4)
+                    if(file.Length >= 4)
                     {
-                        if (files.Substring(files.Length - 4).ToLower() == ".ifs" || files.Substring(files.Length - 4).ToLower() == ".xyz")
+                        if (file.Substring(file.Length - 4).ToLower() == ".ifs" || file.Substring(file.Length - 4).ToLower() == ".xyz")
                         {
-                            string[] tmp_str = line.Substring(i, line.Length - i).Trim().Split(',');
+                            string[] fields = line.Substring(i, line.Length - i).Trim().Split(',');
 
-                            int horcount = int.Parse(tmp_str[0].Trim(), CultureInfo.InvariantCulture);
-                            int vercount = int.Parse(tmp_str[1].Trim(), CultureInfo.InvariantCulture);
-                            string rec = string.Join(",", tmp_str[2].Split(';'));
+                            int horcount = int.Parse(fields[0].Trim(), CultureInfo.InvariantCulture);
+                            int vercount = int.Parse(fields[1].Trim(), CultureInfo.InvariantCulture);
+                            string rec = string.Join(",", fields[2].Split(';'));
                             // Makes horcount * vercount banks; j numbers the cache files across
                             // all lines, e.g. 2 by 3 gives files 0 to 5.
                             for (int horcounter = 0; horcounter < horcount; horcounter++)
@@ -49,15 +49,15 @@ namespace StyrofoamIFS
                                     newbank.split = vercounter;
                                     newbank.split_count = vercount;
                                     newbank.filename = dir_manager.GetDataDir(dir_manager.data_cache, "_ifs_cache_" + j.ToString() + ".tmp");
-                                    newbank.ifs_file = dir_manager.GetDataDir(dir_manager.data_ifs, files);
-                                    if (files.Substring(files.Length - 4).ToLower() == ".xyz")
+                                    newbank.ifs_file = dir_manager.GetDataDir(dir_manager.data_ifs, file);
+                                    if (file.Substring(file.Length - 4).ToLower() == ".xyz")
                                         newbank.ifs_file_type = 1;
 
                                     newbank.recursion = rec;
-                                    if (tmp_str.Count() >= 6)
-                                        newbank.offset = new Parameters.Vector3(float.Parse(tmp_str[3].Trim(), CultureInfo.InvariantCulture), float.Parse(tmp_str[4].Trim(), CultureInfo.InvariantCulture), float.Parse(tmp_str[5].Trim(), CultureInfo.InvariantCulture));
-                                    if (tmp_str.Count() >= 9)
-                                        newbank.rfactor = new Parameters.Vector3(float.Parse(tmp_str[6].Trim(), CultureInfo.InvariantCulture), float.Parse(tmp_str[7].Trim(), CultureInfo.InvariantCulture), float.Parse(tmp_str[8].Trim(), CultureInfo.InvariantCulture));
+                                    if (fields.Count() >= 6)
+                                        newbank.offset = new Parameters.Vector3(float.Parse(fields[3].Trim(), CultureInfo.InvariantCulture), float.Parse(fields[4].Trim(), CultureInfo.InvariantCulture), float.Parse(fields[5].Trim(), CultureInfo.InvariantCulture));
+                                    if (fields.Count() >= 9)
+                                        newbank.rfactor = new Parameters.Vector3(float.Parse(fields[6].Trim(), CultureInfo.InvariantCulture), float.Parse(fields[7].Trim(), CultureInfo.InvariantCulture), float.Parse(fields[8].Trim(), CultureInfo.InvariantCulture));
 
                                     _banks.Add(newbank);
                                     j++;

@@ -35,7 +35,7 @@ namespace StyrofoamIFS
             // Asynchronous reading only when collecting output; otherwise the caller reads
             // StandardOutput itself.
             if (get_output)
-                process.OutputDataReceived += new DataReceivedEventHandler(MyHandler);
+                process.OutputDataReceived += new DataReceivedEventHandler(OutputHandler);
             process.StartInfo.RedirectStandardInput = true;
             process.StartInfo.CreateNoWindow = true;
             
@@ -64,7 +64,7 @@ namespace StyrofoamIFS
             return process.HasExited;
         }
 
-        public void MyHandler(object sender, DataReceivedEventArgs e)
+        public void OutputHandler(object sender, DataReceivedEventArgs e)
         {
             // Empty lines are dropped.
             if (e.Data != null && e.Data.Length > 0)
