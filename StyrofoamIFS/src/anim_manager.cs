@@ -254,9 +254,8 @@ namespace StyrofoamIFS
                 Parameters.timings.ClearTimers();
                 Parameters.timings.StartTimer("Total");
 
-                string cm_stats = "";
                 escape_time(cm, out debug, anim, scenefile, width_splits, height_splits);
-                cm_stats = cm.get_stats();
+                string cm_stats = cm.get_stats();
 
                 Parameters.timings.StopTimer("Total");
                 Main.Log(Environment.NewLine + Parameters.timings.GetTimes() + cm_stats);

@@ -190,12 +190,10 @@ namespace StyrofoamIFS
                     {
                         int total_w = Main.GetWidth();
                         int total_h = Main.GetHeight();
-                        int split_w = width_splits;
-                        int split_h = height_splits;
 
                         // Writes tile size, tile offset and full size, e.g. 800 wide in 2 splits
                         // gives offset 800 for the second tile and a 1600 total.
-                        Main.SaveUserConfig(total_h, total_w, heightsplit_i * total_h, widthsplit_i * total_w, total_h * split_h, total_w * split_w);
+                        Main.SaveUserConfig(total_h, total_w, heightsplit_i * total_h, widthsplit_i * total_w, total_h * height_splits, total_w * width_splits);
                     }
 
                     bool retrace = true;
@@ -538,16 +536,15 @@ namespace StyrofoamIFS
             Random cache_rnd = new Random(123456);
             
             string args;
-            int curbank = 0;
-            int bank_i = curbank;
-            for (; bank_i < Math.Min(_banks.Count, Program._param.parallell_processes + curbank); bank_i++)
+            int bank_i = 0;
+            for (; bank_i < Math.Min(_banks.Count, Program._param.parallell_processes); bank_i++)
             {
                 Main.Log("Creating cache " + bank_i.ToString() + ":" + DateTime.Now.ToString(Program._param.timeformat) + Environment.NewLine);
-                process[bank_i - curbank] = new console_process(true);
+                process[bank_i] = new console_process(true);
 
                 args = ifs_file + " \"" + _banks[bank_i].filename + "\" \"" + scene_file + "\" " + _banks[bank_i].split.ToString() + " " + _banks[bank_i].split_count.ToString() + " " + anim.ToString();
 
-                if (!process[bank_i - curbank].StartProcess(create_ifs_cache, args))
+                if (!process[bank_i].StartProcess(create_ifs_cache, args))
                     return false;
             }
 
